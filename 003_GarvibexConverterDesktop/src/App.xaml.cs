@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Garvibex.Converter.Desktop
+{
+    public partial class App : Application
+    {
+    }
+}
