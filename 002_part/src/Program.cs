@@ -16,7 +16,7 @@ class Program
             // update proceeds; a 60-second timeout throws TimeoutException instead and fails the
             // update.
             try { using var parent = System.Diagnostics.Process.GetProcessById(pid); await parent.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60)); } catch (ArgumentException) { }
-            await UpdatePackage.Verify(zip, checksum);
+            await UpdatePackage.Verify(zip, checksum, CancellationToken.None);
             UpdatePackage.Extract(zip, stage);
             await UpdateDeployment.Apply(stage, root, backup, async () =>
             {

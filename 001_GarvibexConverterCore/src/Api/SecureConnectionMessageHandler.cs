@@ -67,4 +67,13 @@ public sealed class SecureConnectionException(Exception cause)
     /// established: &lt;inner message&gt;"; deeper causes are dropped.
     /// </summary>
     public string TechnicalDetails { get; } = cause.Message + (cause.InnerException is { } inner ? ": " + inner.Message : "");
+
+    /// <summary>
+    /// Both TLS profiles failed: the two failures are kept as the inner AggregateException, and the
+    /// details name the attempts in the order they were made with each failure's message.
+    /// </summary>
+    public SecureConnectionException(Exception first, Exception second, string attempts) : this(new AggregateException(first, second))
+        => TechnicalDetails = "Tentativas: " + attempts + Environment.NewLine + "1) " + Describe(first) + Environment.NewLine + "2) " + Describe(second);
+
+    private static string Describe(Exception error) => error.Message + (error.InnerException is { } inner ? ": " + inner.Message : "");
 }

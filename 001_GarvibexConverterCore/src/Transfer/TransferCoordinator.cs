@@ -30,7 +30,7 @@ public sealed class TransferCoordinator(ConverterApi api, string checkpointDirec
             throw new InvalidDataException("Empresa de destino mudou. Faça login novamente.");
 
         var total = manifest.Tables.Sum(x=>x.RowCount);
-        var confirmed = status.Batches.GroupBy(x=>x.TableName).ToDictionary(x=>x.Key,x=>x.Sum(b=>b.RowCount));
+        var confirmed = status.Batches.GroupBy(x=>x.TableName).ToDictionary(x=>x.Key,x=>x.Sum(b=>(long)b.RowCount));
         // An already archived session only reports completion and uploads nothing.
         if (status.State == "Archived")
         {

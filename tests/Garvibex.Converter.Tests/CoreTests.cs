@@ -1,0 +1,52 @@
+using Garvibex.Converter.Core.Preferences;
+using Garvibex.Converter.Core.Sources;
+using Garvibex.Converter.Core.Transfer;
+
+namespace Garvibex.Converter.Tests;
+
+public sealed class CoreTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("garvibex-tests-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    [Fact]
+    public void EstimatorWaitsForSamplesThenProjectsFromTheMeasuredRate()
+    {
+        var estimator = new ProgressTimeEstimator(TimeSpan.FromSeconds(8), 25);
+        Assert.Null(estimator.Estimate(100, 1100, TimeSpan.FromSeconds(2)));
+        Assert.Null(estimator.Estimate(200, 1100, TimeSpan.FromSeconds(7)));
+        Assert.Null(estimator.Estimate(110, 1100, TimeSpan.FromSeconds(20)));
+        // 500 items in 10 s since the first sample: 50 per second, 500 left.
+        Assert.Equal(TimeSpan.FromSeconds(10), estimator.Estimate(600, 1100, TimeSpan.FromSeconds(12)));
+        estimator.Reset();
+        Assert.Null(estimator.Estimate(600, 1100, TimeSpan.FromSeconds(30)));
+        Assert.Equal(TimeSpan.FromSeconds(40), estimator.Estimate(700, 1100, TimeSpan.FromSeconds(40)));
+    }
+
+    [Fact]
+    public void BackupPathNormalisesAndRefusesWhatCannotBeOpened()
+    {
+        var desk = Path.Combine(folder, "base.fdb");
+        var sfhera = Path.Combine(folder, "backup.ZIP");
+        File.WriteAllText(desk, "");
+        File.WriteAllText(sfhera, "");
+        Assert.Equal(desk, BackupPath.Validate("  " + Path.Combine(folder, "x", "..", "base.fdb") + " ", false));
+        Assert.Equal(sfhera, BackupPath.Validate(sfhera, true));
+        Assert.Throws<InvalidOperationException>(() => BackupPath.Validate(" ", false));
+        Assert.Throws<InvalidOperationException>(() => BackupPath.Validate(Path.Combine(folder, "missing.fdb"), false));
+        var wrong = Assert.Throws<InvalidOperationException>(() => BackupPath.Validate(desk, true));
+        Assert.Contains(".rar", wrong.Message);
+    }
+
+    [Fact]
+    public void PreferencesLoadBackAndADamagedFileGivesTheDefaults()
+    {
+        var path = Path.Combine(folder, "config", "preferences.json");
+        var store = new UserPreferencesStore(path);
+        store.Save(new UserPreferences { Theme = "Dark", NotificationsEnabled = false });
+        Assert.Equal(new UserPreferences { Theme = "Dark", NotificationsEnabled = false }, new UserPreferencesStore(path).Load());
+        File.WriteAllText(path, "{ \"theme\": ");
+        Assert.Equal(new UserPreferences(), store.Load());
+    }
+}
