@@ -11,7 +11,7 @@ internal static class SourceDatabases
 {
     public static string FirebirdPassword => Environment.GetEnvironmentVariable("FIREBIRD_PASSWORD") ?? "masterkey";
 
-    public static string MySql => Environment.GetEnvironmentVariable("GARVIBEX_TEST_MYSQL") ?? "Server=127.0.0.1;Port=3306;User ID=root";
+    public static string MySql => Environment.GetEnvironmentVariable("GARVIBEX_TEST_MYSQL") ?? "Server=127.0.0.1;Port=3307;User ID=root";
 
     private static string Firebird(string path) => new FbConnectionStringBuilder { Database = path, DataSource = "localhost", Port = 3050, UserID = "SYSDBA", Password = FirebirdPassword, Charset = "ISO8859_1", Pooling = false }.ConnectionString;
 
