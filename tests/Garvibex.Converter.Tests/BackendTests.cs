@@ -61,7 +61,7 @@ public sealed class BackendTests : IDisposable
         await SignIn(first, 1);
         first.StartSessionEvents();
         // Gives the observer time to take its ticket and open the event stream.
-        await Task.Delay(TimeSpan.FromSeconds(1));
+        await Task.Delay(TimeSpan.FromSeconds(2));
 
         using var second = new ConverterApi(backend.Endpoint);
         await SignIn(second, 1);

@@ -1,6 +1,10 @@
+using System.IO.Compression;
+using System.Net;
+using Garvibex.Converter.Core.Api;
 using Garvibex.Converter.Core.Preferences;
 using Garvibex.Converter.Core.Sources;
 using Garvibex.Converter.Core.Transfer;
+using Garvibex.Converter.Core.Updates;
 
 namespace Garvibex.Converter.Tests;
 
@@ -48,5 +52,33 @@ public sealed class CoreTests : IDisposable
         Assert.Equal(new UserPreferences { Theme = "Dark", NotificationsEnabled = false }, new UserPreferencesStore(path).Load());
         File.WriteAllText(path, "{ \"theme\": ");
         Assert.Equal(new UserPreferences(), store.Load());
+    }
+
+    [Fact]
+    public void BackendErrorsBecomeShortPortugueseMessages()
+    {
+        Assert.StartsWith("Não foi possível concluir a solicitação no servidor.", BackendErrorMessage.Parse(HttpStatusCode.InternalServerError, "{\"message\":\"stack trace\"}"));
+        Assert.Equal("A senha deve ter pelo menos 6 caracteres." + Environment.NewLine + "CNPJ inválido.",
+            BackendErrorMessage.Parse(HttpStatusCode.BadRequest, "{\"message\":\"Password must be at least 6 characters\",\"errors\":{\"cnpj\":[\"CNPJ inválido.\",\"CNPJ inválido.\"],\"traceId\":\"abc\"}}"));
+        Assert.Equal("Sua conta não tem permissão para esta operação.", BackendErrorMessage.Parse(HttpStatusCode.Forbidden, "<html>"));
+    }
+
+    [Fact]
+    public void UpdatePackagesAreComparedAndExtractedSafely()
+    {
+        Assert.True(UpdatePackage.IsNewer("2.10.0", "2.9.1"));
+        Assert.False(UpdatePackage.IsNewer("2.1-beta", "2.0.0"));
+        string Zip(string name, params string[] entries)
+        {
+            var path = Path.Combine(folder, name);
+            using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+            foreach (var entry in entries) using (var writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write(entry);
+            return path;
+        }
+        UpdatePackage.Extract(Zip("bom.zip", "Garvibex.Converter.Desktop.exe", "lib/a.dll"), Path.Combine(folder, "bom"));
+        Assert.True(File.Exists(Path.Combine(folder, "bom", "lib", "a.dll")));
+        Assert.Throws<InvalidDataException>(() => UpdatePackage.Extract(Zip("fuga.zip", "Garvibex.Converter.Desktop.exe", "../fora.txt"), Path.Combine(folder, "fuga")));
+        Assert.False(File.Exists(Path.Combine(folder, "fora.txt")));
+        Assert.Throws<InvalidDataException>(() => UpdatePackage.Extract(Zip("vazio.zip", "leia.txt"), Path.Combine(folder, "vazio")));
     }
 }
