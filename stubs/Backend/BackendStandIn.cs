@@ -112,6 +112,9 @@ public static class BackendStandIn
         IResult WithSession(HttpContext http, Guid id, Func<Token, Session, IResult> action) => Guarded(http, caller =>
             sessions.FirstOrDefault(s => s.Id == id && s.Company == caller.Company) is { } session ? action(caller, session) : Error(404, "Importação não encontrada nesta empresa."));
 
+        IResult WithJob(HttpContext http, Guid id, Func<Job, IResult> action) => Guarded(http, caller =>
+            sessions.Where(s => s.Company == caller.Company).SelectMany(s => s.Jobs).FirstOrDefault(j => j.Id == id) is { } job ? action(job) : Error(404, "Processamento não encontrado."));
+
         MigrationStatusDto Status(Session s) => new()
         {
             BaselineSessionId = s.Baseline, Id = s.Id, CompanyId = s.Company, State = s.State, SourceIdentity = s.Manifest.SourceIdentity,
@@ -291,9 +294,8 @@ public static class BackendStandIn
             return Results.Json(job.Dto());
         }));
         // Each poll moves a job one step: Queued, then Running with the rows counted, then done.
-        app.MapGet("api/v1/data-migrations/jobs/{id:guid}", (Guid id, HttpContext http) => Guarded(http, caller =>
+        app.MapGet("api/v1/data-migrations/jobs/{id:guid}", (Guid id, HttpContext http) => WithJob(http, id, job =>
         {
-            if (sessions.Where(s => s.Company == caller.Company).SelectMany(s => s.Jobs).FirstOrDefault(j => j.Id == id) is not { } job) return Error(404, "Processamento não encontrado.");
             if (job.State == "Running") Complete(job);
             else if (job.State == "Queued")
             {
@@ -305,9 +307,8 @@ public static class BackendStandIn
             }
             return Results.Json(job.Dto());
         }));
-        app.MapPost("api/v1/data-migrations/jobs/{id:guid}/cancel", (Guid id, HttpContext http) => Guarded(http, caller =>
+        app.MapPost("api/v1/data-migrations/jobs/{id:guid}/cancel", (Guid id, HttpContext http) => WithJob(http, id, job =>
         {
-            if (sessions.Where(s => s.Company == caller.Company).SelectMany(s => s.Jobs).FirstOrDefault(j => j.Id == id) is not { } job) return Error(404, "Processamento não encontrado.");
             if (job.State is "Queued" or "Running")
             {
                 job.State = "Cancelled";

@@ -7,13 +7,8 @@ using Garvibex.Converter.Core.Transfer;
 
 namespace Garvibex.Converter.Tests;
 
-public sealed class BackendTests : IDisposable
+public sealed class BackendTests : FolderTest
 {
-    private static readonly CancellationToken None = CancellationToken.None;
-    private readonly string folder = Directory.CreateTempSubdirectory("garvibex-transfer-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     private sealed class Collect<T>(List<T> items) : IProgress<T>
     {
         public void Report(T value) { lock (items) items.Add(value); }

@@ -8,12 +8,8 @@ using Garvibex.Converter.Core.Updates;
 
 namespace Garvibex.Converter.Tests;
 
-public sealed class CoreTests : IDisposable
+public sealed class CoreTests : FolderTest
 {
-    private readonly string folder = Directory.CreateTempSubdirectory("garvibex-tests-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     [Fact]
     public void EstimatorWaitsForSamplesThenProjectsFromTheMeasuredRate()
     {

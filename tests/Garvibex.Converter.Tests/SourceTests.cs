@@ -3,16 +3,12 @@ using Garvibex.Converter.Core.Sources;
 
 namespace Garvibex.Converter.Tests;
 
-public sealed class SourceTests : IDisposable
+public sealed class SourceTests : FolderTest
 {
-    private readonly string folder = Directory.CreateTempSubdirectory("garvibex-sources-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     private static async Task<List<SourceRowDto>> ReadAll(ISourceAdapter adapter, SourceTableDto table, string company)
     {
         var rows = new List<SourceRowDto>();
-        await foreach (var row in adapter.Read(table, company, CancellationToken.None)) rows.Add(row);
+        await foreach (var row in adapter.Read(table, company, None)) rows.Add(row);
         return rows;
     }
 
@@ -21,12 +17,12 @@ public sealed class SourceTests : IDisposable
     {
         var original = Path.Combine(folder, "desk.fdb");
         SourceDatabases.CreateDesk(original, SourceDatabases.DeskSchema);
-        var (snapshot, hash) = await SourceSafety.Snapshot(original, Path.Combine(folder, "snapshots"), CancellationToken.None);
+        var (snapshot, hash) = await SourceSafety.Snapshot(original, Path.Combine(folder, "snapshots"), None);
         Assert.Matches("^[0-9A-F]{64}$", hash);
         await using var adapter = new DeskFirebirdAdapter(snapshot, "SYSDBA", SourceDatabases.FirebirdPassword, null, "localhost", 3050);
 
-        Assert.Equal(["1 — Comercial Alfa Ltda", "2 — Beta Serviços"], (await adapter.Companies(CancellationToken.None)).Select(x => x.ToString()));
-        var inventory = (await adapter.Inventory("1", false, new Progress<string>(), CancellationToken.None)).ToDictionary(x => x.Table.Name);
+        Assert.Equal(["1 — Comercial Alfa Ltda", "2 — Beta Serviços"], (await adapter.Companies(None)).Select(x => x.ToString()));
+        var inventory = (await adapter.Inventory("1", false, new Progress<string>(), None)).ToDictionary(x => x.Table.Name);
         Assert.Equal(2, inventory["CLIENTES"].Table.RowCount);
         Assert.Equal(["SENHA"], inventory["CLIENTES"].Table.OmittedColumns);
         Assert.DoesNotContain("SENHA", inventory["CLIENTES"].Table.Columns);
@@ -54,7 +50,7 @@ public sealed class SourceTests : IDisposable
         var path = Path.Combine(folder, "other.fdb");
         SourceDatabases.CreateDesk(path, "CREATE TABLE PRODUTOS (ID INTEGER NOT NULL PRIMARY KEY)");
         await using var adapter = new DeskFirebirdAdapter(path, "SYSDBA", SourceDatabases.FirebirdPassword);
-        var error = await Assert.ThrowsAsync<InvalidDataException>(() => adapter.Companies(CancellationToken.None));
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => adapter.Companies(None));
         Assert.Contains("EMPRESAS", error.Message);
     }
 
@@ -70,15 +66,15 @@ public sealed class SourceTests : IDisposable
         var engine = new Engine();
         var adapter = new SfheraMySqlAdapter(SourceDatabases.CreateSfhera(), engine);
         Assert.Equal("sfhera-mysql", adapter.SystemId);
-        Assert.Equal(["1", "2"], (await adapter.Companies(CancellationToken.None)).Select(x => x.Id));
+        Assert.Equal(["1", "2"], (await adapter.Companies(None)).Select(x => x.Id));
 
-        var inventory = (await adapter.Inventory("2", true, new Progress<string>(), CancellationToken.None)).ToDictionary(x => x.Table.Name);
+        var inventory = (await adapter.Inventory("2", true, new Progress<string>(), None)).ToDictionary(x => x.Table.Name);
         Assert.Equal(["SF_bancos", "SF_clientes", "SF_empresas", "SF_movimentos"], inventory.Keys.Order());
         Assert.Equal(["clientes"], inventory["SF_clientes"].PhysicalTables);
         Assert.Equal(1, inventory["SF_clientes"].Table.RowCount);
         Assert.True(inventory["SF_bancos"].Eligible);
         Assert.Equal("shared-confirmed", inventory["SF_bancos"].Table.Scope);
-        Assert.False((await adapter.Inventory("2", false, new Progress<string>(), CancellationToken.None)).Single(x => x.Table.Name == "SF_bancos").Eligible);
+        Assert.False((await adapter.Inventory("2", false, new Progress<string>(), None)).Single(x => x.Table.Name == "SF_bancos").Eligible);
 
         var rows = await ReadAll(adapter, inventory["SF_clientes"].Table, "2");
         Assert.Equal("[20]", Assert.Single(rows).SourceKey);

@@ -6,13 +6,8 @@ using Garvibex.Converter.Core.Updates;
 
 namespace Garvibex.Converter.Tests;
 
-public sealed class UpdateTests : IDisposable
+public sealed class UpdateTests : FolderTest
 {
-    private static readonly CancellationToken None = CancellationToken.None;
-    private readonly string folder = Directory.CreateTempSubdirectory("garvibex-updates-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
     /// <summary>
     /// A package whose Garvibex.Converter.Desktop.exe is a shell script: a healthy one writes the
     /// marker it is given after --health-marker, a broken one exits without it.

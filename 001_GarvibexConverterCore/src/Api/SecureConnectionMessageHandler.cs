@@ -66,7 +66,7 @@ public sealed class SecureConnectionException(Exception cause)
     /// Combines the cause with one level of its inner error, e.g. "The SSL connection could not be
     /// established: &lt;inner message&gt;"; deeper causes are dropped.
     /// </summary>
-    public string TechnicalDetails { get; } = cause.Message + (cause.InnerException is { } inner ? ": " + inner.Message : "");
+    public string TechnicalDetails { get; } = Describe(cause);
 
     /// <summary>
     /// Both TLS profiles failed: the two failures are kept as the inner AggregateException, and the
