@@ -1623,7 +1623,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// Closing is refused while an action runs, because sources and the API client would be
     /// disposed under it. Otherwise pending detail loads and updates are cancelled before the
-    /// source and the client are released.
+    /// source and the client are released. An open source holds the close until its disposal
+    /// finishes, then the window closes again with no source left.
     /// </summary>
     private async void OnClosing(object? sender, CancelEventArgs e)
     {
@@ -1640,7 +1641,12 @@ public partial class MainWindow : Window
         estimateTimer.Stop();
         if (source is not null)
         {
-            await source.DisposeAsync();
+            e.Cancel = true;
+            var closing = source;
+            source = null;
+            await closing.DisposeAsync();
+            _ = Dispatcher.BeginInvoke(new Action(Close));
+            return;
         }
 
         api?.Dispose();

@@ -16,12 +16,12 @@ public sealed class SourceTests : FolderTest
     public async Task DeskBackupIsReadFromItsSnapshot()
     {
         var original = Path.Combine(folder, "desk.fdb");
-        SourceDatabases.CreateDesk(original, SourceDatabases.DeskSchema);
+        SourceDatabases.CreateDesk(original, [.. SourceDatabases.DeskSchema, "INSERT INTO EMPRESAS VALUES (3, NULL)"]);
         var (snapshot, hash) = await SourceSafety.Snapshot(original, Path.Combine(folder, "snapshots"), None);
         Assert.Matches("^[0-9A-F]{64}$", hash);
         await using var adapter = new DeskFirebirdAdapter(snapshot, "SYSDBA", SourceDatabases.FirebirdPassword, null, "localhost", 3050);
 
-        Assert.Equal(["1 — Comercial Alfa Ltda", "2 — Beta Serviços"], (await adapter.Companies(None)).Select(x => x.ToString()));
+        Assert.Equal(["1 — Comercial Alfa Ltda", "2 — Beta Serviços", "3 — Empresa 3"], (await adapter.Companies(None)).Select(x => x.ToString()));
         var inventory = (await adapter.Inventory("1", false, new Progress<string>(), None)).ToDictionary(x => x.Table.Name);
         Assert.Equal(2, inventory["CLIENTES"].Table.RowCount);
         Assert.Equal(["SENHA"], inventory["CLIENTES"].Table.OmittedColumns);

@@ -164,7 +164,7 @@ public sealed class ConverterApi : IDisposable
                 using var request = new HttpRequestMessage(HttpMethod.Get, "api/v1/auth/session-events");
                 // ResponseHeadersRead lets lines be read as they arrive instead of waiting for the
                 // 3-minute timeout to buffer the whole body.
-                var events = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+                using var events = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
                 if (!events.IsSuccessStatusCode) { await Task.Delay(TimeSpan.FromSeconds(2), ct); continue; }
                 await using var stream = await events.Content.ReadAsStreamAsync(ct); using var reader = new StreamReader(stream);
                 // When the stream ends normally the outer loop requests a new ticket and
